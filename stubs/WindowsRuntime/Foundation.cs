@@ -1,0 +1,87 @@
+// Stand-in for the Windows Runtime's Windows.Foundation async operations, with only what MDMHelper
+// calls. An operation runs its work on the thread pool and calls Completed once, after the starting
+// call has returned, with Completed or Error.
+using System;
+using System.Threading.Tasks;
+
+namespace Windows.Foundation
+{
+    public enum AsyncStatus
+    {
+        Started = 0,
+        Completed = 1,
+        Canceled = 2,
+        Error = 3,
+    }
+
+    public delegate void AsyncOperationCompletedHandler<TResult>(IAsyncOperation<TResult> asyncInfo, AsyncStatus asyncStatus);
+
+    public interface IAsyncOperation<TResult>
+    {
+        AsyncOperationCompletedHandler<TResult> Completed { get; set; }
+
+        TResult GetResults();
+    }
+
+    internal sealed class AsyncOperation<TResult> : IAsyncOperation<TResult>
+    {
+        private readonly object _sync = new object();
+        private AsyncOperationCompletedHandler<TResult> _completed;
+        private AsyncStatus _status = AsyncStatus.Started;
+        private TResult _result;
+        private Exception _error;
+
+        public AsyncOperation(Func<TResult> work)
+        {
+            Task.Run(() =>
+            {
+                try
+                {
+                    _result = work();
+                    Finish(AsyncStatus.Completed);
+                }
+                catch (Exception ex)
+                {
+                    _error = ex;
+                    Finish(AsyncStatus.Error);
+                }
+            });
+        }
+
+        /// <summary>
+        /// Set once. Set after the operation has ended, it is called at once (on the thread pool).
+        /// </summary>
+        public AsyncOperationCompletedHandler<TResult> Completed
+        {
+            get { return _completed; }
+            set
+            {
+                lock (_sync)
+                {
+                    if (_completed != null) throw new InvalidOperationException("Completed is already set.");
+                    _completed = value;
+                    if (_status == AsyncStatus.Started) return;
+                }
+                Task.Run(() => value(this, _status));
+            }
+        }
+
+        public TResult GetResults()
+        {
+            if (_status == AsyncStatus.Error) throw _error;
+            if (_status != AsyncStatus.Completed) throw new InvalidOperationException("The operation has not completed.");
+            return _result;
+        }
+
+        private void Finish(AsyncStatus status)
+        {
+            AsyncOperationCompletedHandler<TResult> handler;
+            lock (_sync)
+            {
+                _status = status;
+                handler = _completed;
+            }
+            handler?.Invoke(this, status);
+        }
+    }
+}

@@ -1,0 +1,43 @@
+// Stand-in for the Windows Runtime's Windows.Media.Capture, with only what MDMHelper calls. The
+// microphone is a device: whether it may be used is held here, and only an example or a test sets it.
+using System;
+
+namespace Windows.Media.Capture
+{
+    public enum StreamingCaptureMode
+    {
+        AudioAndVideo = 0,
+        Audio = 1,
+        Video = 2,
+    }
+
+    public sealed class MediaCaptureInitializationSettings
+    {
+        public StreamingCaptureMode StreamingCaptureMode { get; set; }
+    }
+
+    public sealed class MediaCapture
+    {
+        /// <summary>What the device answers: whether audio capture is allowed.</summary>
+        public static bool MicrophoneAllowed { get; set; }
+
+        /// <summary>Throws UnauthorizedAccessException when audio capture is asked for and denied.</summary>
+        public void InitializeAsync(MediaCaptureInitializationSettings settings)
+        {
+            if (settings.StreamingCaptureMode != StreamingCaptureMode.Video && !MicrophoneAllowed)
+                throw new UnauthorizedAccessException("Access to the microphone is denied.");
+        }
+    }
+}
+
+// MDMHelper only imports Windows.Storage and Windows.Storage.Streams; a namespace exists in an assembly
+// only through a type, so each holds an empty one.
+namespace Windows.Storage
+{
+    internal static class NamespaceMarker { }
+}
+
+namespace Windows.Storage.Streams
+{
+    internal static class NamespaceMarker { }
+}
