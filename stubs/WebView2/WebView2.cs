@@ -13,6 +13,7 @@ namespace Microsoft.Web.WebView2.WinForms
     {
         private Uri _source;
         private Task _initialization;
+        private const int BrowserStartTime = 100;
 
         public CoreWebView2 CoreWebView2 { get; private set; }
 
@@ -42,8 +43,9 @@ namespace Microsoft.Web.WebView2.WinForms
         public event EventHandler<CoreWebView2NavigationCompletedEventArgs> NavigationCompleted;
 
         /// <summary>
-        /// Makes the CoreWebView2 once; it and CoreWebView2InitializationCompleted come after this call
-        /// has returned, on the calling thread's context.
+        /// Makes the CoreWebView2 once; it and CoreWebView2InitializationCompleted come on the calling
+        /// thread's context once the browser process has started, which takes a moment, as with the
+        /// runtime.
         /// </summary>
         public Task EnsureCoreWebView2Async(CoreWebView2Environment environment = null, CoreWebView2ControllerOptions controllerOptions = null)
         {
@@ -52,7 +54,7 @@ namespace Microsoft.Web.WebView2.WinForms
             var done = new TaskCompletionSource<bool>();
             _initialization = done.Task;
             var ui = SynchronizationContext.Current ?? new SynchronizationContext();
-            ui.Post(_ =>
+            Task.Delay(BrowserStartTime).ContinueWith(__ => ui.Post(_ =>
             {
                 try
                 {
@@ -68,7 +70,7 @@ namespace Microsoft.Web.WebView2.WinForms
                     CoreWebView2InitializationCompleted?.Invoke(this, new CoreWebView2InitializationCompletedEventArgs(ex));
                     done.SetException(ex);
                 }
-            }, null);
+            }, null));
             return _initialization;
         }
 
