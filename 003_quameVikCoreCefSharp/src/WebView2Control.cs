@@ -1454,7 +1454,7 @@ namespace quameVik.CoreCefSharp {
         private void OnCustomItemSelectedMenuItem(object sender, object e) {
             CoreWebView2ContextMenuItem item = (CoreWebView2ContextMenuItem)sender;
 
-            var v = _menuMethods[item.CommandId];
+            _menuMethods.TryGetValue(item.CommandId, out var v);
             if (v.Value != null)
                 _ = MenuObjectRepository.TryCallMethodAsync(v.Key, v.Value);
         }
