@@ -26,15 +26,7 @@ namespace quameVik.Tests
             Thread = new Thread(() =>
             {
                 main = new Form { ShowInTaskbar = false };
-                // Under Mono, BeginInvoke on the controls of the first form shown inside the message
-                // loop never arrives: a form is shown and closed here first.
-                main.Load += (s, e) =>
-                {
-                    var warmUp = new Form();
-                    warmUp.Show();
-                    warmUp.Close();
-                    ready.Set();
-                };
+                main.Load += (s, e) => ready.Set();
                 Application.Run(main);
             }) { IsBackground = true };
             Thread.SetApartmentState(ApartmentState.STA);
@@ -61,15 +53,25 @@ namespace quameVik.Tests
 
         public BrowserOnForm()
         {
-            Browser = UiThread.Invoke(() =>
+            // Under Mono, BeginInvoke on the controls of a newly shown form is now and then lost for good;
+            // the control's navigations go through it, so a form that drops a first call is replaced.
+            for (int attempt = 0; ; attempt++)
             {
-                var form = new Form();
-                var browser = new tbWebBrowser();
-                form.Controls.Add(browser);
-                form.Show();
-                return browser;
-            });
-            Form = (Form)UiThread.Invoke(() => Browser.Parent);
+                Browser = UiThread.Invoke(() =>
+                {
+                    var form = new Form();
+                    var browser = new tbWebBrowser();
+                    form.Controls.Add(browser);
+                    form.Show();
+                    return browser;
+                });
+                Form = (Form)UiThread.Invoke(() => Browser.Parent);
+                var arrived = new ManualResetEvent(false);
+                Task.Run(() => Browser.BeginInvoke(new Action(() => arrived.Set())));
+                if (arrived.WaitOne(2000) || attempt == 3)
+                    break;
+                UiThread.Invoke(() => Form.Close());
+            }
             Browser.Navigating += (s, e) => Add($"Navigating {e.Url}");
             Browser.LoadingStateChanged += (s, e) => Add($"LoadingStateChanged {e.IsLoading}");
             Browser.ChangedProgress += (s, p) => Add($"ChangedProgress {p}");

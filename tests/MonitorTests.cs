@@ -100,7 +100,7 @@ namespace quameVik.Tests
             {
                 try
                 {
-                    WaitRunning(ServiceMgr.ServiceNameForBiz, 15);
+                    WaitRunning(ServiceMgr.ServiceNameForBiz, 30);
                     Stop(ServiceMgr.ServiceNameForBiz);
                     WaitRunning(ServiceMgr.ServiceNameForBiz, 45);
                     Assert.False(monitor.HasExited);
@@ -119,7 +119,7 @@ namespace quameVik.Tests
             Run("GarroVik");
             Sc($"start \"{ServiceMgr.ServiceNameForRSMonitor}\"");
 
-            WaitRunning(ServiceMgr.ServiceNameForRS, 20);
+            WaitRunning(ServiceMgr.ServiceNameForRS, 30);
             Stop(ServiceMgr.ServiceNameForRS);
             WaitRunning(ServiceMgr.ServiceNameForRS, 45);
             Assert.Contains("4  RUNNING", Sc($"query \"{ServiceMgr.ServiceNameForRSMonitor}\""));

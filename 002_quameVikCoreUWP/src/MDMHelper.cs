@@ -152,11 +152,11 @@ namespace quameVik.CoreUWP
             
             if (!successFlag)
             {
+                // State is cleared after every final outcome, before the callback, so an EnrollAsync
+                // call made from or right after the callback keeps its own values.
+                ClearMdmInfo();
                 if (null != EnrollCallBack)
                     EnrollCallBack(successFlag, $"DiscoverEndpoints.{phEndpoint.EnrollmentFlags}");
-                // State is cleared after every final outcome, so each new enrollment needs a fresh
-                // EnrollAsync call.
-                ClearMdmInfo();
             }
             else
             {
@@ -178,11 +178,11 @@ namespace quameVik.CoreUWP
             // Success means the operation completed with no error text; the error string is passed
             // on unchanged either way.
             bool successFlag = (asyncStatus == AsyncStatus.Completed) && string.IsNullOrEmpty(phEnollment.EnrollmentErrorString);
+            ClearMdmInfo();
             if (null != EnrollCallBack)
             {
                 EnrollCallBack(successFlag, phEnollment.EnrollmentErrorString);
             }
-            ClearMdmInfo();
         }
 
         private static void ClearMdmInfo()

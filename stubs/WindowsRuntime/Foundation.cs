@@ -35,16 +35,17 @@ namespace Windows.Foundation
         {
             Task.Run(() =>
             {
+                var status = AsyncStatus.Completed;
                 try
                 {
                     _result = work();
-                    Finish(AsyncStatus.Completed);
                 }
                 catch (Exception ex)
                 {
                     _error = ex;
-                    Finish(AsyncStatus.Error);
+                    status = AsyncStatus.Error;
                 }
+                Finish(status);
             });
         }
 
