@@ -91,10 +91,19 @@ namespace quameVik.Tests
         }
 
         [Fact]
-        public void EnrollAsync_Succeeds_AndASecondEnrollmentWorksAfterTheFirst()
+        public void EnrollAsync_Succeeds_AndAnEnrollmentStartedFromTheCallbackWorks()
         {
+            EventHandler<string> again = null;
+            again = (sender, result) =>
+            {
+                MDMHelper.EnrollCallBack -= again;
+                MDMHelper.EnrollAsync("other@example.com", "https://mdm.example.com/path", "43");
+            };
+            MDMHelper.EnrollCallBack += again;
+
             Assert.Equal(Tuple.Create((object)true, ""), Enroll("user@example.com", "https://mdm.example.com"));
-            Assert.Equal(Tuple.Create((object)true, ""), Enroll("other@example.com", "https://mdm.example.com/path"));
+            Assert.True(_enrollments.TryTake(out var second, 5000), "no EnrollCallBack for the second enrollment");
+            Assert.Equal(Tuple.Create((object)true, ""), second);
         }
 
         [Fact]
