@@ -87,14 +87,10 @@ namespace Microsoft.Web.WebView2.Core
     {
         private int _nextCommandId;
 
-        private CoreWebView2Environment(string userDataFolder, CoreWebView2EnvironmentOptions options)
+        private CoreWebView2Environment()
         {
-            UserDataFolder = userDataFolder;
-            Options = options;
         }
 
-        public string UserDataFolder { get; }
-        public CoreWebView2EnvironmentOptions Options { get; }
         public string BrowserVersionString => "stand-in";
 
         public event EventHandler<CoreWebView2BrowserProcessExitedEventArgs> BrowserProcessExited;
@@ -107,13 +103,13 @@ namespace Microsoft.Web.WebView2.Core
         {
             userDataFolder = userDataFolder ?? Path.Combine(Path.GetTempPath(), "WebView2");
             Directory.CreateDirectory(userDataFolder);
-            return Task.FromResult(new CoreWebView2Environment(userDataFolder, options ?? new CoreWebView2EnvironmentOptions()));
+            return Task.FromResult(new CoreWebView2Environment());
         }
 
         public CoreWebView2ControllerOptions CreateCoreWebView2ControllerOptions() => new CoreWebView2ControllerOptions();
 
         public CoreWebView2ContextMenuItem CreateContextMenuItem(string label, Stream iconStream, CoreWebView2ContextMenuItemKind kind) =>
-            new CoreWebView2ContextMenuItem(++_nextCommandId, label, kind);
+            new CoreWebView2ContextMenuItem(++_nextCommandId);
     }
 
     public class CoreWebView2Settings
@@ -167,16 +163,12 @@ namespace Microsoft.Web.WebView2.Core
 
     public class CoreWebView2ContextMenuItem
     {
-        internal CoreWebView2ContextMenuItem(int commandId, string label, CoreWebView2ContextMenuItemKind kind)
+        internal CoreWebView2ContextMenuItem(int commandId)
         {
             CommandId = commandId;
-            Label = label;
-            Kind = kind;
         }
 
         public int CommandId { get; }
-        public string Label { get; }
-        public CoreWebView2ContextMenuItemKind Kind { get; }
 
         public event EventHandler<object> CustomItemSelected;
     }

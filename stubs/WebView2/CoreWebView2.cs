@@ -26,14 +26,11 @@ namespace Microsoft.Web.WebView2.Core
         private ulong _lastNavigationId;
         private ulong _stoppedUpTo;
 
-        internal CoreWebView2(CoreWebView2Environment environment, object sender)
+        internal CoreWebView2(object sender)
         {
-            Environment = environment;
             _sender = sender;
             _ui = SynchronizationContext.Current ?? new SynchronizationContext();
         }
-
-        internal CoreWebView2Environment Environment { get; }
 
         /// <summary>The scripts the page was given, in order; none of them is run.</summary>
         public List<string> Scripts { get; } = new List<string>();

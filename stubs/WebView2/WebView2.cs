@@ -58,7 +58,7 @@ namespace Microsoft.Web.WebView2.WinForms
             {
                 try
                 {
-                    var core = new CoreWebView2(environment ?? CoreWebView2Environment.CreateAsync().Result, this);
+                    var core = new CoreWebView2(this);
                     core.NavigationStarting += (sender, e) => NavigationStarting?.Invoke(this, e);
                     core.NavigationCompleted += (sender, e) => NavigationCompleted?.Invoke(this, e);
                     CoreWebView2 = core;

@@ -42,11 +42,7 @@ namespace quameVik.CoreCefSharp.Extension
                     return b ? "true" : "false";
                 case JsonNode json:
                     return JsonParser.SaveString(json);
-                case string _:
-                case char _:
-                case Enum _:
-                    return HttpUtility.JavaScriptStringEncode(arg.ToString(), true);
-                case IFormattable number:
+                case IFormattable number when !(arg is Enum):
                     return number.ToString(null, CultureInfo.InvariantCulture);
                 default:
                     return HttpUtility.JavaScriptStringEncode(arg.ToString(), true);

@@ -18,7 +18,7 @@ namespace quameVik.CoreCefSharp.Logger
 
         public static void Log(Exception ex, string tag)
         {
-            MyLog.Write(CefSharpSetting.LogFolder, LogName, ex?.ToString(), tag);
+            Log(ex?.ToString(), tag);
         }
 
         /// <summary>

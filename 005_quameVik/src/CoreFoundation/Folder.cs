@@ -8,7 +8,7 @@ namespace quameVik.CoreFoundation
     /// </summary>
     public static class Folder
     {
-        public static string DataFolder { get; private set; } =
+        public static string DataFolder { get; } =
             Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "BizDaemon");
 
         public static string LogFolder => Path.Combine(DataFolder, "Logs");
