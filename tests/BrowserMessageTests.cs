@@ -67,8 +67,11 @@ namespace quameVik.Tests
         {
             using (var browser = new BrowserOnForm())
             {
-                LoadPage(browser, "<p>page</p>");
                 var control = browser.Browser;
+                UiThread.Invoke(() => control.AllowMouseDown = true);
+                LoadPage(browser, "<p>page</p>");
+                // Clicks reach the program and still focus and select in the page.
+                Assert.Contains(Scripts(browser), s => s.Contains("'mousedown'") && !s.Contains("preventDefault"));
                 DocumentEventArgs mouseDown = null, dragOver = null;
                 DocumentEventArgs doubleClick = null;
                 DragEventArgs dragEnter = null, dragOverDrag = null, dragDrop = null;

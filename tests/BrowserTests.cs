@@ -1,9 +1,14 @@
 using System;
+using System.Collections.Generic;
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
+using System.Linq;
+using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Runtime.InteropServices.ComTypes;
+using System.Threading;
+using System.Threading.Tasks;
 using quameVik.CoreCefSharp;
 using quameVik.CoreCefSharp.Extension;
 using quameVik.CoreCefSharp.Json;
@@ -37,6 +42,9 @@ namespace quameVik.Tests
                 Assert.Contains($"Navigated {url} 200 back=False forward=False", events);
                 Assert.True(browser.AllOnUiThread);
                 Assert.Equal(url, browser.Browser.Url);
+                var arguments = (string)typeof(WebView2Control).GetMethod("MakeEnvByStringJoin", BindingFlags.NonPublic | BindingFlags.Instance)
+                    .Invoke(browser.Browser, new object[] { "cache" });
+                Assert.DoesNotContain("--no-sandbox", arguments);
             }
         }
 
@@ -94,6 +102,71 @@ namespace quameVik.Tests
         }
 
         [Fact]
+        public void NavigationsThatEndEarly_StillComplete()
+        {
+            using (var browser = new BrowserOnForm())
+            {
+                var control = browser.Browser;
+                var navigateAsync = typeof(WebView2Control).GetMethod("NavigateAsync", BindingFlags.NonPublic | BindingFlags.Instance);
+                Func<string, bool> completes = url => ((Task)navigateAsync.Invoke(control, new object[] { url })).Wait(5000);
+
+                // Before the browser core is there.
+                Assert.True(completes(Pages.File("<p>a</p>")));
+                browser.Navigate(Pages.File("<p>b</p>"));
+                browser.WaitFor("Navigated");
+                // A top-level link to the program's own scheme, which fails to load.
+                Assert.True(completes("garrovik://open"));
+
+                // A file page that takes dropped files: later navigations are cancelled.
+                UiThread.Invoke(() => control.AllowDrop = true);
+                browser.Clear();
+                browser.Navigate(Pages.File("<p>c</p>"));
+                browser.WaitFor("Navigated");
+                Assert.True(completes(Pages.File("<p>d</p>")));
+            }
+        }
+
+        [Fact]
+        public void CallsBeforeTheBrowserIsReady_AndRemovingOrDisposingAControl_LeaveTheOthersWorking()
+        {
+            using (var browser = new BrowserOnForm())
+            {
+                var control = browser.Browser;
+                // What these async methods throw goes to the context they were called on.
+                var calls = new ThrowingContext();
+                SynchronizationContext.SetSynchronizationContext(calls);
+                try
+                {
+                    control.GetInputElemByClassName("name");
+                    control.GetElemInnerTextByClassName("name");
+                    control.GetInputElemByTagName();
+                    control.ClearWebView2(DateTime.MinValue, DateTime.MaxValue);
+                }
+                finally
+                {
+                    SynchronizationContext.SetSynchronizationContext(null);
+                }
+                Assert.Empty(calls.Errors);
+
+                UiThread.Invoke(() => browser.Form.Controls.Remove(control));
+                UiThread.Invoke(control.Dispose);
+            }
+            // The scroll positions for going back are shared by the controls still there.
+            Assert.NotNull(typeof(WebView2Control).GetField("_historyPosition", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null));
+        }
+
+        private sealed class ThrowingContext : SynchronizationContext
+        {
+            public readonly List<Exception> Errors = new List<Exception>();
+
+            public override void Post(SendOrPostCallback callback, object state)
+            {
+                try { callback(state); }
+                catch (Exception ex) { Errors.Add(ex); }
+            }
+        }
+
+        [Fact]
         public void EncryptString_IsDesEcbInLowercaseHex()
         {
             Assert.Equal("2d664e40b52c313c9ddbf8b410deb0fa", WebView2Common.EncryptString("hello world"));
@@ -123,7 +196,65 @@ namespace quameVik.Tests
                     Marshal.FreeHGlobal(read);
                 }
                 Assert.Equal(png, head);
+
+                comStream.Seek(0, 0, IntPtr.Zero);
+                var copy = new MemoryStream();
+                IntPtr counts = Marshal.AllocHGlobal(16);
+                try
+                {
+                    comStream.CopyTo(new StreamWrapper(copy), stream.Length, counts, counts + 8);
+                    Assert.Equal(stream.Length, Marshal.ReadInt64(counts));
+                    Assert.Equal(stream.Length, Marshal.ReadInt64(counts, 8));
+                }
+                finally
+                {
+                    Marshal.FreeHGlobal(counts);
+                }
+                Assert.Equal(((MemoryStream)stream).ToArray(), copy.ToArray());
             }
+        }
+
+        [Fact]
+        public void AtomicReference_CompareExchange_SaysWhetherItSwapped()
+        {
+            object first = new object(), second = new object();
+            var reference = new AtomicReference<object>(first);
+
+            Assert.True(reference.CompareExchange(ref first, second));
+            Assert.Same(second, reference.Value);
+            Assert.False(reference.CompareExchange(ref first, new object()));
+            Assert.Same(second, reference.Value);
+        }
+
+        [Fact]
+        public void OrderedConcurrentDictionary_KeepsEachKeyOnceInTheOrderAdded()
+        {
+            var items = new OrderedConcurrentDictionary<string, int>();
+            items.TryAdd("a", 1);
+            items["b"] = 2;
+            items["a"] = 3;
+            Assert.False(items.TryAdd("b", 9));
+            Assert.True(items.TryRemove("a"));
+            items.TryAdd("a", 4);
+            items.TryAdd("c", 5);
+            items.TryRemove("c");
+            items["d"] = 6;
+            Assert.Equal(new[] { "b=2", "a=4", "d=6" }, items.GetOrderedItems().Select(i => $"{i.Key}={i.Value}"));
+
+            // Two threads adding at once, the first items included.
+            var lost = 0;
+            Assert.True(Task.Run(() =>
+            {
+                for (int round = 0; round < 5000; round++)
+                {
+                    var shared = new OrderedConcurrentDictionary<int, int>();
+                    var together = new Barrier(2);
+                    Parallel.Invoke(() => { together.SignalAndWait(); shared.TryAdd(1, 1); shared.TryAdd(3, 3); },
+                                    () => { together.SignalAndWait(); shared.TryAdd(2, 2); shared.TryAdd(4, 4); });
+                    if (shared.GetOrderedItems().Count() != 4) lost++;
+                }
+            }).Wait(30000), "TryAdd from two threads did not finish");
+            Assert.Equal(0, lost);
         }
 
         [Fact]

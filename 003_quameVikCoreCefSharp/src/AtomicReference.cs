@@ -29,7 +29,7 @@ namespace quameVik.CoreCefSharp
         public bool CompareExchange(ref T currentValue, T newValue)
         {
             var current = currentValue;
-            return !(Interlocked.CompareExchange(ref _value, newValue, current) == current);
+            return Interlocked.CompareExchange(ref _value, newValue, current) == current;
         }
         public T Exchange(T newValue)
         {

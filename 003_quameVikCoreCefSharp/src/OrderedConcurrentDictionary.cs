@@ -7,6 +7,7 @@ namespace quameVik.CoreCefSharp
     internal class OrderedConcurrentDictionary<TKey, TValue>
     {
         private readonly ConcurrentDictionary<TKey, Node> _dictionary = new ConcurrentDictionary<TKey, Node>();
+        private readonly object _sync = new object();
         private Node _head;
         private Node _tail;
 
@@ -26,52 +27,69 @@ namespace quameVik.CoreCefSharp
             set
             {
                 var newNode = new Node { Key = key, Value = value };
-                // 添加或更新节点
-                _dictionary.AddOrUpdate(key, newNode, (k, oldNode) =>
-                {
-                    oldNode.Value = value; // 更新值
-                    return oldNode;
-                });
+                // 添加或更新节点，新节点插入链表尾部
+                lock (_sync)
+                    if (_dictionary.AddOrUpdate(key, newNode, (k, oldNode) =>
+                    {
+                        oldNode.Value = value; // 更新值
+                        return oldNode;
+                    }) == newNode)
+                        Append(newNode);
             }
         }
 
         public bool TryAdd(TKey key, TValue value)
         {
             var newNode = new Node { Key = key, Value = value };
-            if (_dictionary.TryAdd(key, newNode)) // 原子操作
-            {
-                // 插入链表尾部（精确维护并发顺序）
-                Node current;
-                do
+            lock (_sync) // 字典与链表一起更新，保持插入顺序
+                if (_dictionary.TryAdd(key, newNode))
                 {
-                    current = _tail ?? _head;
-                    newNode.Next = null;
-                } while (current != null &&
-                        Interlocked.CompareExchange(ref current.Next, newNode, null) != null);
-
-                if (current == _tail)
-                    Volatile.Write(ref _tail, newNode); // 更新尾节点
-                if (_head == null)
-                    Interlocked.CompareExchange(ref _head, newNode, null); // 初始化头节点
-                return true;
-            }
+                    Append(newNode); // 插入链表尾部
+                    return true;
+                }
             return false;
+        }
+
+        private void Append(Node node)
+        {
+            if (_tail == null)
+                Volatile.Write(ref _head, node);
+            else
+                _tail.Next = node;
+            _tail = node;
         }
 
         public bool TryRemove(TKey key)
         {
-            if (_dictionary.TryRemove(key, out var removedNode))
-            {
-                return true;
-            }
+            lock (_sync)
+                if (_dictionary.TryRemove(key, out var removedNode))
+                {
+                    // 从链表中摘除节点
+                    Node previous = null, current = _head;
+                    while (current != removedNode)
+                    {
+                        previous = current;
+                        current = current.Next;
+                    }
+                    if (previous == null)
+                        Volatile.Write(ref _head, removedNode.Next);
+                    else
+                        previous.Next = removedNode.Next;
+                    if (_tail == removedNode)
+                        _tail = previous;
+                    return true;
+                }
             return false;
         }
 
         public void Clear()
         {
-            _dictionary.Clear();
-            _head = null;
-            _tail = null;
+            lock (_sync)
+            {
+                _dictionary.Clear();
+                _head = null;
+                _tail = null;
+            }
         }
 
         public int Count => _dictionary.Count;

@@ -80,7 +80,7 @@ namespace quameVik.CoreCefSharp
         void IStream.CopyTo(IStream pstm, long cb, IntPtr pcbRead, IntPtr pcbWritten)
         {
             byte[] buffer = new byte[4096];
-            long totalBytesRead = 6; // ignore BOM
+            long totalBytesRead = 0;
             long totalBytesWritten = 0;
 
             while (totalBytesRead < cb)

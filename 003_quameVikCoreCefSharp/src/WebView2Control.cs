@@ -29,6 +29,7 @@ namespace quameVik.CoreCefSharp {
         private static Dictionary<string, int> _historyPosition = new Dictionary<string, int>();
 
         private bool _isPowerChanged;
+        private Microsoft.Win32.PowerModeChangedEventHandler _powerModeChanged;
         private const int CNST_SIZE = 16;
         private PictureBox _picLoading;
         private bool _IsParentForm;
@@ -50,6 +51,8 @@ namespace quameVik.CoreCefSharp {
         private Dictionary<int, KeyValuePair<string, object>> _menuMethods;
         private OrderedConcurrentDictionary<string, string> _historyJavaScripts;
         private int _redirectCount;
+        private int _reloadCount;
+        private string _documentCreatedScriptId = string.Empty;
         private bool _isInitialized;
         private bool _isInitializing;
 
@@ -84,7 +87,6 @@ namespace quameVik.CoreCefSharp {
             if (AllowMouseDown)
                 script = @"(function() {
                 document.addEventListener('mousedown', event => {              
-                    event.preventDefault();
                     window.chrome.webview.postMessage({
                         type: 'MouseDown',
                         x: event.clientX,
@@ -205,8 +207,8 @@ namespace quameVik.CoreCefSharp {
                         }
                     }
                 }
-            } catch {
-
+            } catch (Exception ex) {
+                LogContext.Log(ex, nameof(ClickDocument));
             }
 
         }
@@ -267,7 +269,7 @@ namespace quameVik.CoreCefSharp {
 
         public event EventHandler<string> GotDocumentElement;
         private async void ExecuteHtmlBody(string script) {
-            var result = await _coreWeb?.ExecuteScriptAsync(script);
+            var result = _coreWeb == null ? null : await _coreWeb.ExecuteScriptAsync(script);
             if (!result.IsEmpty()) {
                 try {
                     result = result.TrimStart('"');
@@ -402,7 +404,7 @@ namespace quameVik.CoreCefSharp {
         }
 
         private void SetupPowerMonitoring() {
-            Microsoft.Win32.SystemEvents.PowerModeChanged += (s, e) => {
+            Microsoft.Win32.SystemEvents.PowerModeChanged += _powerModeChanged = (s, e) => {
                 bool bIsAvailable = false;
                 if (e.Mode == Microsoft.Win32.PowerModes.Resume && _isPowerChanged) {
                     if (_coreWeb != null && !_coreWeb.IsSuspended) {
@@ -425,7 +427,7 @@ namespace quameVik.CoreCefSharp {
                         };
                         timer.Start();
                     }
-                } else {
+                } else if (e.Mode == Microsoft.Win32.PowerModes.Suspend) {
                     _ = _coreWeb?.TrySuspendAsync();
                     _coreWeb?.Stop();
                     _isPowerChanged = true;
@@ -667,6 +669,9 @@ namespace quameVik.CoreCefSharp {
                     BodySize = new Size(15, 60);
             }
 
+            if (Parent == null)
+                return;
+
             //兼容页面切换导致后面已经加载过页面无法加载的问题
             string parentName = Parent.Parent != null ? Parent.Parent.Name : Parent.Name;
 
@@ -686,7 +691,7 @@ namespace quameVik.CoreCefSharp {
 
         public void Forward() {
             _scrollBack = false;
-            var strSource = string.Intern(_webView?.Source?.AbsoluteUri);
+            var strSource = string.Intern(_webView?.Source?.AbsoluteUri ?? string.Empty);
 
             _ = _historyPosition?.AddValue(strSource, 0);
 
@@ -732,7 +737,7 @@ namespace quameVik.CoreCefSharp {
 
         public void Reload() {
             _scrollBack = false;
-            string strSource = string.Intern(_webView?.Source?.AbsoluteUri);
+            string strSource = string.Intern(_webView?.Source?.AbsoluteUri ?? string.Empty);
             _ = _historyPosition?.AddValue(strSource, 0);
 
             _coreWeb?.Reload();
@@ -791,7 +796,8 @@ namespace quameVik.CoreCefSharp {
         }
 
         public async void ClearWebView2(DateTime startTime, DateTime endTime) {
-            await _coreWeb?.Profile.ClearBrowsingDataAsync(CoreWebView2BrowsingDataKinds.AllProfile,
+            if (_coreWeb != null)
+                await _coreWeb.Profile.ClearBrowsingDataAsync(CoreWebView2BrowsingDataKinds.AllProfile,
                                               startTime,
                                               endTime);
         }
@@ -1179,8 +1185,10 @@ namespace quameVik.CoreCefSharp {
         }
 
         private void OnNavigatedCompleted(object sender, CoreWebView2NavigationCompletedEventArgs e) {
-            if (_isDropFile)
+            if (_isDropFile) {
+                _webView2AsyncWait?.Set();
                 return;
+            }
 
             WebView2 wb = (WebView2)sender;
 
@@ -1199,6 +1207,7 @@ namespace quameVik.CoreCefSharp {
             }), nameof(OnNavigatedCompleted));
 
             if (e.IsSuccess) {
+                _reloadCount = 0;
                 OnChangedProgress(1);
                 OnLoadingStateChanged(new LoadingStateChangedEventArgs(wb.CanGoBack, wb.CanGoForward, false));
 
@@ -1211,8 +1220,10 @@ namespace quameVik.CoreCefSharp {
                 if (_scrollBack)
                     ScrollTo(new Point(0, currScrollPos));
             } else {
-                if (_isGarrovikProtcol)
+                if (_isGarrovikProtcol) {
+                    _webView2AsyncWait?.Set();
                     return;
+                }
 
                 CefErrorCode errCode = CefErrorCode.None;
                 string errMsg = "None";
@@ -1220,7 +1231,8 @@ namespace quameVik.CoreCefSharp {
                     case CoreWebView2WebErrorStatus.Unknown:
                         errCode = CefErrorCode.None;
                         errMsg = "Indicates that an unknown error occurred.";
-                        ReloadWebView2();
+                        if (++_reloadCount <= MaxRetryCount)
+                            ReloadWebView2();
                         break;
                     case CoreWebView2WebErrorStatus.CannotConnect:
                         errCode = CefErrorCode.ConnectionFailed;
@@ -1241,7 +1253,8 @@ namespace quameVik.CoreCefSharp {
                     case CoreWebView2WebErrorStatus.ServerUnreachable:
                         errCode = CefErrorCode.DnsServerFailed;
                         errMsg = "Failed to read dnsconfig";
-                        ReloadWebView2();
+                        if (++_reloadCount <= MaxRetryCount)
+                            ReloadWebView2();
                         break;
                     case CoreWebView2WebErrorStatus.Timeout:
                         errCode = CefErrorCode.TimedOut;
@@ -1552,7 +1565,6 @@ namespace quameVik.CoreCefSharp {
                 "--js-flags=\"--max-old-space-size=4096\"",
                 "--num-raster-threads=4",
                 "--no-startup-window",
-                "--no-sandbox",
                 "--process-per-site",
                 "--thread-priority=high",
                 "--use-system-proxy-resolver --winhttp-proxy-resolver", //故意要检测代理
@@ -1657,7 +1669,6 @@ namespace quameVik.CoreCefSharp {
                 strContent.Append("--high-dpi-support=1 --force-device-scale-factor=1 ")
                     .Append("--enable-features=IsolateOrigins,SitePerProcess,ProcessPerSite ")
                     .Append("--disable-features=msAccountAutoSignIn ")
-                    .Append("--no-sandbox ")
                     .Append("--disable-java ")//禁用Java插件
                     .Append("--disable-blink-features=AutomationControlled ")
                     .Append("--disable-features=msSmartScreenProtection ") //关闭Microsoft Defender SmartScreen
@@ -1702,7 +1713,7 @@ namespace quameVik.CoreCefSharp {
             }
         }
 
-        private async void InitializeWebView2Environment() {
+        private async Task InitializeWebView2Environment() {
             string log_cache = "";
             if (_envTask != null) {
                 _elapsedTicked = ElapsedTicks;
@@ -1791,7 +1802,10 @@ namespace quameVik.CoreCefSharp {
                 await Task.Run(() => {
                     _webView2AsyncWait?.Reset();
                     _ = this.InvokeOnUiThreadIfRequired(() => {
-                        _coreWeb?.Navigate(url);
+                        if (_coreWeb != null)
+                            _coreWeb.Navigate(url);
+                        else
+                            _webView2AsyncWait?.Set();
                     });
                     _webView2AsyncWait?.WaitOne();
                 }, CancellationToken.None);
@@ -1862,7 +1876,7 @@ namespace quameVik.CoreCefSharp {
         private void DisposeCoreWebEvent() {
             if (_coreWeb != null) {
                 try {
-                    _coreWeb.RemoveScriptToExecuteOnDocumentCreated("window.chrome.webview.postMessage(window.document.URL);");
+                    _coreWeb.RemoveScriptToExecuteOnDocumentCreated(_documentCreatedScriptId);
                     _coreWeb.ContentLoading -= OnContentLoading;
                     _coreWeb.DOMContentLoaded -= OnDOMContentLoaded;
                     _coreWeb.WebMessageReceived -= OnReceivedMessage;
@@ -2009,7 +2023,7 @@ namespace quameVik.CoreCefSharp {
                 CreateCustomContextMenu();
 
                 _coreWeb.Settings.IsWebMessageEnabled = true;
-                _ = await _coreWeb.AddScriptToExecuteOnDocumentCreatedAsync("window.chrome.webview.postMessage(window.document.URL);");
+                _documentCreatedScriptId = await _coreWeb.AddScriptToExecuteOnDocumentCreatedAsync("window.chrome.webview.postMessage(window.document.URL);");
 
                 LogContext.Log($"Successful initialization!", nameof(InitializeAsync));
 
@@ -2023,11 +2037,12 @@ namespace quameVik.CoreCefSharp {
             _stopwatch = new Stopwatch();
             _stopwatch.Start();
             LogContext.Log($"{DateTime.Now:G} from ctor", nameof(InitializeWebView2));
-            InitializeWebView2Environment();
+            Task environment = InitializeWebView2Environment();
 
             _webView = WebView2Lazy.Value;
 
             UpdateWebView2Size();
+            await environment;
             if (!url.IsEmpty())
                 await InitializeAsync(url);
         }
@@ -2078,7 +2093,6 @@ namespace quameVik.CoreCefSharp {
                 MenuObjectRepository?.UnRegister(MenuObjectRepository.RegisterMenuName);
 
                 _historyPosition?.Clear();
-                _historyPosition = null;
                 _historyJavaScripts?.Clear();
                 _historyJavaScripts = null;
 
@@ -2087,6 +2101,7 @@ namespace quameVik.CoreCefSharp {
 
                 if (_webView2Environment != null)
                     _webView2Environment.BrowserProcessExited -= OnEnvironmentBrowserProcessExited;
+                Microsoft.Win32.SystemEvents.PowerModeChanged -= _powerModeChanged;
 
                 SuspendLayout();
                 if (_webView != null) {

@@ -30,7 +30,7 @@ namespace quameVik.CoreCefSharp
                 };
                 try
                 {
-                    _sharedEnv = await CoreWebView2Environment
+                    _sharedEnv = _sharedEnv ?? await CoreWebView2Environment
                    .CreateAsync(null, cache_path, envOptions);
                 }
                 catch (Exception ex)
