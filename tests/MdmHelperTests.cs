@@ -107,10 +107,10 @@ namespace quameVik.Tests
         }
 
         [Fact]
-        public void EnrollAsync_Fails_WhenDiscoveryFindsNoEndpoints_OrEnrollmentAnswersAnError()
+        public void EnrollAsync_Fails_WhenDiscoveryFindsNoEndpointsOrEndsWithAnError_OrEnrollmentAnswersAnError()
         {
             Assert.Equal(Tuple.Create((object)false, "DiscoverEndpoints.0"), Enroll("user@example.com", ""));
-            Assert.Equal(Tuple.Create((object)false, "DiscoverEndpoints.0"), Enroll("user@example.com", "not a uri"));
+            Assert.Equal(Tuple.Create((object)false, "DiscoverEndpoints.Error"), Enroll("user@example.com", "not a uri"));
             Assert.Equal(Tuple.Create((object)false, "The user principal name is missing."), Enroll("", "https://mdm.example.com"));
             Assert.Equal(Tuple.Create((object)false, "The enrollment id is missing."), Enroll("user@example.com", "https://mdm.example.com", ""));
         }

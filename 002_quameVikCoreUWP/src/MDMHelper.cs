@@ -33,14 +33,17 @@ namespace quameVik.CoreUWP
             MediaCapture mediaCapture = new MediaCapture();
             try
             {
-                // True only means initialization started without a synchronous
-                // UnauthorizedAccessException.
-                mediaCapture.InitializeAsync(mediaCaptureInitializationSettings2);
+                // Waits for initialization to end: a denial ends it with UnauthorizedAccessException.
+                mediaCapture.InitializeAsync(mediaCaptureInitializationSettings2).AsTask().GetAwaiter().GetResult();
                 return true;
             }
             catch (UnauthorizedAccessException)
             {
                 return false;
+            }
+            finally
+            {
+                mediaCapture.Dispose();
             }
         }
 
@@ -143,7 +146,8 @@ namespace quameVik.CoreUWP
             // Started is not a final state, so this handler stops early and only acts once the
             // operation has ended.
             if (asyncStatus == AsyncStatus.Started) return;
-            var phEndpoint = asyncInfo.GetResults();
+            // Results exist only for a completed operation; an error or a cancel has none.
+            var phEndpoint = asyncStatus == AsyncStatus.Completed ? asyncInfo.GetResults() : null;
             // Discovery counts as successful only if it completed and returned both a policy URL
             // and an enrollment URL; an empty string for either one fails it.
             bool successFlag = (asyncStatus == AsyncStatus.Completed) && 
@@ -156,7 +160,7 @@ namespace quameVik.CoreUWP
                 // call made from or right after the callback keeps its own values.
                 ClearMdmInfo();
                 if (null != EnrollCallBack)
-                    EnrollCallBack(successFlag, $"DiscoverEndpoints.{phEndpoint.EnrollmentFlags}");
+                    EnrollCallBack(successFlag, $"DiscoverEndpoints.{phEndpoint?.EnrollmentFlags.ToString() ?? asyncStatus.ToString()}");
             }
             else
             {
@@ -174,14 +178,14 @@ namespace quameVik.CoreUWP
         private static void EnrollCompleted(IAsyncOperation<ReflectedEnrollmentResult> asyncInfo, AsyncStatus asyncStatus)
         {
             if (asyncStatus == AsyncStatus.Started) return;
-            var phEnollment = asyncInfo.GetResults();
+            var phEnollment = asyncStatus == AsyncStatus.Completed ? asyncInfo.GetResults() : null;
             // Success means the operation completed with no error text; the error string is passed
-            // on unchanged either way.
+            // on unchanged either way, and an operation that did not complete passes its status.
             bool successFlag = (asyncStatus == AsyncStatus.Completed) && string.IsNullOrEmpty(phEnollment.EnrollmentErrorString);
             ClearMdmInfo();
             if (null != EnrollCallBack)
             {
-                EnrollCallBack(successFlag, phEnollment.EnrollmentErrorString);
+                EnrollCallBack(successFlag, phEnollment?.EnrollmentErrorString ?? "Enroll." + asyncStatus.ToString());
             }
         }
 

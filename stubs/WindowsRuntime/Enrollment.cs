@@ -1,7 +1,8 @@
 // Stand-in for the Windows enrollment client (EnterpriseDeviceManagement.Enrollment), which talks to an
 // MDM server; with only what MDMHelper calls. Discovery derives the policy and enrollment endpoints
-// from the server URI it is given and finds none for an empty or malformed one; enrollment answers an
-// error text when the user or the enrollment id is missing, and an empty one otherwise.
+// from the server URI it is given, finds none for an empty one and ends with Error for one that is not
+// an http or https URI; enrollment answers an error text when the user or the enrollment id is
+// missing, and an empty one otherwise.
 using System;
 using Windows.Foundation;
 
@@ -39,6 +40,8 @@ namespace EnterpriseDeviceManagement.Enrollment
                     results.PolicyServiceFullURL = server + "/EnrollmentServer/Policy.svc";
                     results.EnrollmentServiceFullURL = server + "/EnrollmentServer/Enrollment.svc";
                 }
+                else if (!string.IsNullOrEmpty(serverUri))
+                    throw new UriFormatException("The server URI is not an http or https URI.");
                 return results;
             });
         }

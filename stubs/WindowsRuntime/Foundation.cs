@@ -1,6 +1,7 @@
-// Stand-in for the Windows Runtime's Windows.Foundation async operations, with only what MDMHelper
-// calls. An operation runs its work on the thread pool and calls Completed once, after the starting
-// call has returned, with Completed or Error.
+// Stand-in for the Windows Runtime's Windows.Foundation async operations and actions, and the AsTask
+// bridge of System.Runtime.WindowsRuntime, with only what MDMHelper calls. An operation runs its work
+// on the thread pool and calls Completed once, after the starting call has returned, with Completed or
+// Error.
 using System;
 using System.Threading.Tasks;
 
@@ -21,6 +22,39 @@ namespace Windows.Foundation
         AsyncOperationCompletedHandler<TResult> Completed { get; set; }
 
         TResult GetResults();
+    }
+
+    public delegate void AsyncActionCompletedHandler(IAsyncAction asyncInfo, AsyncStatus asyncStatus);
+
+    public interface IAsyncAction
+    {
+        AsyncActionCompletedHandler Completed { get; set; }
+
+        void GetResults();
+    }
+
+    /// <summary>An operation with no result.</summary>
+    internal sealed class AsyncAction : IAsyncAction
+    {
+        private readonly AsyncOperation<object> _operation;
+        private AsyncActionCompletedHandler _completed;
+
+        public AsyncAction(Action work)
+        {
+            _operation = new AsyncOperation<object>(() => { work(); return null; });
+        }
+
+        public AsyncActionCompletedHandler Completed
+        {
+            get { return _completed; }
+            set
+            {
+                _operation.Completed = (asyncInfo, asyncStatus) => value(this, asyncStatus);
+                _completed = value;
+            }
+        }
+
+        public void GetResults() => _operation.GetResults();
     }
 
     internal sealed class AsyncOperation<TResult> : IAsyncOperation<TResult>
@@ -83,6 +117,31 @@ namespace Windows.Foundation
                 handler = _completed;
             }
             handler?.Invoke(this, status);
+        }
+    }
+}
+
+namespace System
+{
+    public static class WindowsRuntimeSystemExtensions
+    {
+        /// <summary>A task that ends as the action does: with its error when it ends with Error.</summary>
+        public static Task AsTask(this global::Windows.Foundation.IAsyncAction source)
+        {
+            var task = new TaskCompletionSource<bool>();
+            source.Completed = (asyncInfo, asyncStatus) =>
+            {
+                try
+                {
+                    asyncInfo.GetResults();
+                    task.SetResult(true);
+                }
+                catch (Exception ex)
+                {
+                    task.SetException(ex);
+                }
+            };
+            return task.Task;
         }
     }
 }

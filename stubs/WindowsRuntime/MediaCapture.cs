@@ -1,6 +1,7 @@
 // Stand-in for the Windows Runtime's Windows.Media.Capture, with only what MDMHelper calls. The
 // microphone is a device: whether it may be used is held here, and only an example or a test sets it.
 using System;
+using Windows.Foundation;
 
 namespace Windows.Media.Capture
 {
@@ -16,16 +17,24 @@ namespace Windows.Media.Capture
         public StreamingCaptureMode StreamingCaptureMode { get; set; }
     }
 
-    public sealed class MediaCapture
+    public sealed class MediaCapture : IDisposable
     {
         /// <summary>What the device answers: whether audio capture is allowed.</summary>
         public static bool MicrophoneAllowed { get; set; }
 
-        /// <summary>Throws UnauthorizedAccessException when audio capture is asked for and denied.</summary>
-        public void InitializeAsync(MediaCaptureInitializationSettings settings)
+        /// <summary>Ends with Error (UnauthorizedAccessException) when audio capture is asked for and denied.</summary>
+        public IAsyncAction InitializeAsync(MediaCaptureInitializationSettings settings)
         {
-            if (settings.StreamingCaptureMode != StreamingCaptureMode.Video && !MicrophoneAllowed)
-                throw new UnauthorizedAccessException("Access to the microphone is denied.");
+            var allowed = MicrophoneAllowed;
+            return new AsyncAction(() =>
+            {
+                if (settings.StreamingCaptureMode != StreamingCaptureMode.Video && !allowed)
+                    throw new UnauthorizedAccessException("Access to the microphone is denied.");
+            });
+        }
+
+        public void Dispose()
+        {
         }
     }
 }
