@@ -37,7 +37,7 @@ namespace quameVik.Tests
                 Assert.False(File.Exists(Path.Combine(data.BizDaemon, "OpenOK.dll")));
                 Assert.False(File.Exists(Path.Combine(data.BizDaemon, "OneTime.ini")));
                 Assert.Equal("new", File.ReadAllText(Path.Combine(install, "msiHelp.exe")));
-                Assert.Equal("msiHelp.exe", session["INSTALLFOLDER"]);
+                Assert.Equal(install, session["INSTALLFOLDER"]);
             }
         }
 
@@ -56,6 +56,24 @@ namespace quameVik.Tests
                 Assert.False(File.Exists(Path.Combine(install, "msiHelp.exe")));
                 Assert.Equal(install, session["INSTALLFOLDER"]);
             }
+        }
+
+        [Fact]
+        public void RunLauncher_StartsTheLauncherInTheInstallFolder_AndAMissingOneIsNoError()
+        {
+            var install = Temp.Folder();
+            var session = new Session();
+            session["INSTALLFOLDER"] = install;
+
+            Assert.Equal(ActionResult.Success, CustomActions.RunLauncher(session));
+
+            var launcher = Path.Combine(install, "Launcher.exe");
+            File.WriteAllText(launcher, "#!/bin/sh\ntouch \"$(dirname \"$0\")/started\"\n");
+            Process.Start("chmod", $"+x \"{launcher}\"").WaitForExit();
+            Assert.Equal(ActionResult.Success, CustomActions.RunLauncher(session));
+            var started = Path.Combine(install, "started");
+            for (int i = 0; i < 100 && !File.Exists(started); i++) System.Threading.Thread.Sleep(50);
+            Assert.True(File.Exists(started));
         }
 
         [Fact]

@@ -45,7 +45,6 @@ namespace CustomAction1
                 // The copy only runs when the target already exists, and it overwrites it.
                 if (File.Exists(targetFile))
                 {
-                    session["INSTALLFOLDER"] = "msiHelp.exe";
                     File.Copy(copySourceFile, targetFile, true);
                 }
             }
@@ -93,10 +92,18 @@ namespace CustomAction1
         [CustomAction]
         public static ActionResult RunLauncher(Session session)
         {
-            var fileName = Path.Combine(@"C:\Program Files (x86)\GarroVik Biz Daemon", @"Launcher.exe");
+            try
+            {
+                var fileName = Path.Combine(session["INSTALLFOLDER"], @"Launcher.exe");
 
-            Process.Start(fileName);
+                Process.Start(fileName);
+            }
+            catch (System.Exception)
+            {
 
+            }
+
+            // As in KillLauncher, a launcher that cannot start never aborts the install.
             return ActionResult.Success;
         }
 

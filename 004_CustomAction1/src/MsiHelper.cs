@@ -214,7 +214,7 @@ namespace CustomAction1
                 var hAddress = IntPtr.Zero;
                 var dwSize = Marshal.SizeOf(typeof(T));
                 hAddress = Marshal.AllocCoTaskMem(dwSize);
-                Marshal.StructureToPtr(value, hAddress, true);
+                Marshal.StructureToPtr(value, hAddress, false);
 
                 return hAddress;
             }
@@ -411,6 +411,10 @@ namespace CustomAction1
 
                         return;
                     }
+                    API.CloseHandle(pi.hProcess);
+                    API.CloseHandle(pi.hThread);
+                    API.CloseHandle(hReadPipe);
+                    API.CloseHandle(hWritePipe);
                 }
                 catch (System.Exception)
                 {
@@ -627,8 +631,16 @@ namespace CustomAction1
                     foreach (Process p in pro)
                     {
                         // Kill is asynchronous and not awaited, so the process may still be
-                        // exiting when the service calls run.
-                        p.Kill();
+                        // exiting when the service calls run. One that cannot be killed does not
+                        // stop the others.
+                        try
+                        {
+                            p.Kill();
+                        }
+                        catch (System.Exception)
+                        {
+
+                        }
                     }
                 }
             }
