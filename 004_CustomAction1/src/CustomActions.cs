@@ -94,7 +94,9 @@ namespace CustomAction1
         {
             try
             {
-                var fileName = Path.Combine(session["INSTALLFOLDER"], @"Launcher.exe");
+                // The product's own folder; the default one when the property is not set.
+                var installFolder = session["INSTALLFOLDER"];
+                var fileName = Path.Combine(string.IsNullOrEmpty(installFolder) ? @"C:\Program Files (x86)\GarroVik Biz Daemon" : installFolder, @"Launcher.exe");
 
                 Process.Start(fileName);
             }
