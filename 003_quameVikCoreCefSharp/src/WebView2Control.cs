@@ -1185,10 +1185,11 @@ namespace quameVik.CoreCefSharp {
         }
 
         private void OnNavigatedCompleted(object sender, CoreWebView2NavigationCompletedEventArgs e) {
-            if (_isDropFile) {
-                _webView2AsyncWait?.Set();
+            // Every completed navigation ends NavigateAsync's wait, the ones returned early included.
+            _webView2AsyncWait?.Set();
+
+            if (_isDropFile)
                 return;
-            }
 
             WebView2 wb = (WebView2)sender;
 
@@ -1220,10 +1221,8 @@ namespace quameVik.CoreCefSharp {
                 if (_scrollBack)
                     ScrollTo(new Point(0, currScrollPos));
             } else {
-                if (_isGarrovikProtcol) {
-                    _webView2AsyncWait?.Set();
+                if (_isGarrovikProtcol)
                     return;
-                }
 
                 CefErrorCode errCode = CefErrorCode.None;
                 string errMsg = "None";
@@ -1275,8 +1274,6 @@ namespace quameVik.CoreCefSharp {
             LogContext.LogElapsedTime(ElapsedTicks - _elapsedTicked, $"Control Name:{Name}'s, NavigationId={e.NavigationId} OnNavigatedCompleted");
             _elapsedTicked = 0;
             _stopwatch?.Stop();
-
-            _webView2AsyncWait?.Set();
         }
 
         private void OnFrameNavigationStarting(object sender, CoreWebView2NavigationStartingEventArgs e) {
