@@ -4,48 +4,46 @@ using quameVik.Android;
 using quameVik.CoreFoundation;
 using System;
 using System.IO;
-using System.Runtime.CompilerServices;
 using System.ServiceProcess;
 using System.Windows.Forms;
 
 internal static class ServiceHost
 {
-    [MethodImpl(MethodImplOptions.NoInlining)]
     [STAThread]
     private static void Main(params string[] arrPara)
     {
         try
         {
-            RunType o = RunType.StartService;
+            RunType runType = RunType.StartService;
             // The match is exact and case-sensitive, so any other file name, including a renamed
             // copy, runs as StartService.
             switch (Path.GetFileNameWithoutExtension(Application.ExecutablePath))
             {
-                case "GarroVikMonitor": o = RunType.MonitorBiz; break;
-                case "GarroViksvc": o = RunType.MonitorGI; break;
-                case "GarroVik": default: o = RunType.StartService; break;
+                case "GarroVikMonitor": runType = RunType.MonitorBiz; break;
+                case "GarroViksvc": runType = RunType.MonitorGI; break;
+                case "GarroVik": default: runType = RunType.StartService; break;
             }
-            Folder.Init(o, false);
-            MyLog.WriteLine($"{o}    {Application.ExecutablePath}", "", false);
+            Folder.Init(runType, false);
+            MyLog.WriteLine($"{runType}    {Application.ExecutablePath}", "", false);
             ParaMgr.LogPara("Para", arrPara);
-            string serviceNameForSuicid = string.Empty;
+            string serviceNameForWatchdog = string.Empty;
             string serviceNameForCrash = string.Empty;
             string servicePath = ServiceMgr.ServicePath;
-            switch (o)
+            switch (runType)
             {
                 case RunType.MonitorBiz:
-                    serviceNameForSuicid = ServiceMgr.ServiceNameForBizMonitor;
+                    serviceNameForWatchdog = ServiceMgr.ServiceNameForBizMonitor;
                     serviceNameForCrash = ServiceMgr.ServiceNameForBiz;
                     break;
                 case RunType.MonitorGI:
-                    serviceNameForSuicid = ServiceMgr.ServiceNameForGIMonitor;
+                    serviceNameForWatchdog = ServiceMgr.ServiceNameForGIMonitor;
                     // MonitorGI watches the same crash service as StartService; only the watchdog
                     // service name differs.
                     serviceNameForCrash = ServiceMgr.ServiceNameForRS;
                     break;
                 case RunType.StartService:
                 default:
-                    serviceNameForSuicid = ServiceMgr.ServiceNameForRSMonitor;
+                    serviceNameForWatchdog = ServiceMgr.ServiceNameForRSMonitor;
                     serviceNameForCrash = ServiceMgr.ServiceNameForRS;
                     break;
             }
@@ -54,7 +52,7 @@ internal static class ServiceHost
             if (arrPara.Length == 0)
             {
                 ServiceMgr.ServiceInstall(serviceNameForCrash, servicePath, StartType.Manual, "", false);
-                ServiceMgr.ServiceInstall(serviceNameForSuicid, "", StartType.Manual, "", false);
+                ServiceMgr.ServiceInstall(serviceNameForWatchdog, "", StartType.Manual, "", false);
                 return;
             }
             var arg = arrPara[0];
