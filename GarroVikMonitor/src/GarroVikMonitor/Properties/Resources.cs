@@ -6,7 +6,6 @@ using System.Diagnostics;
 using System.Drawing;
 using System.Globalization;
 using System.Resources;
-using System.Runtime.CompilerServices;
 
 [GeneratedCode("System.Resources.Tools.StronglyTypedResourceBuilder", "''")]
 [DebuggerNonUserCode]
@@ -15,14 +14,13 @@ internal class Resources
     private static ResourceManager resourceMan;
     private static CultureInfo resourceCulture;
 
-    [MethodImpl(MethodImplOptions.NoInlining)]
     internal Resources() { }
 
     [EditorBrowsable(EditorBrowsableState.Advanced)]
-    internal static ResourceManager ResourceManager { [MethodImpl(MethodImplOptions.NoInlining)] get; }
+    internal static ResourceManager ResourceManager { get; }
 
     [EditorBrowsable(EditorBrowsableState.Advanced)]
-    internal static CultureInfo Culture { [MethodImpl(MethodImplOptions.NoInlining)] get; [MethodImpl(MethodImplOptions.NoInlining)] set; }
+    internal static CultureInfo Culture { get; set; }
 
-    internal static Icon Monitor { [MethodImpl(MethodImplOptions.NoInlining)] get; }
+    internal static Icon Monitor { get; }
 }
