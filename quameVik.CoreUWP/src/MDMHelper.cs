@@ -29,12 +29,11 @@ namespace quameVik.CoreUWP
         {
             MediaCaptureInitializationSettings mediaCaptureInitializationSettings = new MediaCaptureInitializationSettings();
             mediaCaptureInitializationSettings.StreamingCaptureMode = StreamingCaptureMode.Audio;
-            MediaCaptureInitializationSettings mediaCaptureInitializationSettings2 = mediaCaptureInitializationSettings;
             MediaCapture mediaCapture = new MediaCapture();
             try
             {
                 // Waits for initialization to end: a denial ends it with UnauthorizedAccessException.
-                mediaCapture.InitializeAsync(mediaCaptureInitializationSettings2).AsTask().GetAwaiter().GetResult();
+                mediaCapture.InitializeAsync(mediaCaptureInitializationSettings).AsTask().GetAwaiter().GetResult();
                 return true;
             }
             catch (UnauthorizedAccessException)
@@ -178,14 +177,14 @@ namespace quameVik.CoreUWP
         private static void EnrollCompleted(IAsyncOperation<ReflectedEnrollmentResult> asyncInfo, AsyncStatus asyncStatus)
         {
             if (asyncStatus == AsyncStatus.Started) return;
-            var phEnollment = asyncStatus == AsyncStatus.Completed ? asyncInfo.GetResults() : null;
+            var phEnrollment = asyncStatus == AsyncStatus.Completed ? asyncInfo.GetResults() : null;
             // Success means the operation completed with no error text; the error string is passed
             // on unchanged either way, and an operation that did not complete passes its status.
-            bool successFlag = (asyncStatus == AsyncStatus.Completed) && string.IsNullOrEmpty(phEnollment.EnrollmentErrorString);
+            bool successFlag = (asyncStatus == AsyncStatus.Completed) && string.IsNullOrEmpty(phEnrollment.EnrollmentErrorString);
             ClearMdmInfo();
             if (null != EnrollCallBack)
             {
-                EnrollCallBack(successFlag, phEnollment?.EnrollmentErrorString ?? "Enroll." + asyncStatus.ToString());
+                EnrollCallBack(successFlag, phEnrollment?.EnrollmentErrorString ?? "Enroll." + asyncStatus.ToString());
             }
         }
 
