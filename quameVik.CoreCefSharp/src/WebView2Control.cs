@@ -1935,8 +1935,7 @@ namespace quameVik.CoreCefSharp {
                 InitialWebView2Events();
 
                 LogContext.Log($"To start asynchronously initializing the WebView2...", nameof(InitializeAsync));
-                const int maxRetries = MaxRetryCount;
-                int retryCount = maxRetries;
+                int retryCount = MaxRetryCount;
 
                 while (retryCount > 0) {
                     try {

@@ -8,7 +8,7 @@ namespace quameVik.CoreCefSharp
             int height = 200,
             string cache_path = "") : base(url, width, height, cache_path)
         {
-            var _ = CefSharpSetting.IsInitialized;
+            _ = CefSharpSetting.IsInitialized;
         }
 
 
