@@ -18,7 +18,7 @@ namespace quameVik.CoreCefSharp
                 while (true)
                 {
                     await Task.Delay(CLEANUP_INTERVAL);
-                    await CleanOldCaches(TimeSpan.FromDays(nday * 1), _cache_path);
+                    await CleanOldCaches(TimeSpan.FromDays(nday), _cache_path);
                 }
             });
         }
@@ -29,7 +29,7 @@ namespace quameVik.CoreCefSharp
         {
             try
             {
-                var cacheDirs = Directory.EnumerateDirectories(log_path ?? "", "*"); ;   // get cache folder list 
+                var cacheDirs = Directory.EnumerateDirectories(log_path ?? "", "*");   // get cache folder list 
                 foreach (var dir in cacheDirs)
                 {
                     await ProcessDirectory(dir, retentionPeriod);
