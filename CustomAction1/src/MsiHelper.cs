@@ -18,7 +18,7 @@ namespace CustomAction1
     {
         public class API
         {
-            private static int WM_COPYDATA = 0x004A;
+            internal const int WM_COPYDATA = 0x004A;
 
             private static int SC_RESTORE = 0xF122;
 
@@ -559,7 +559,7 @@ namespace CustomAction1
         /// windows cannot loop forever. Returns true when at least one was found, regardless of how
         /// the receivers respond.
         /// </summary>
-        public static bool SendMessage(string windowTitle, int Msg = 74, int wParam = 61728)
+        public static bool SendMessage(string windowTitle, int Msg = API.WM_COPYDATA, int wParam = 61728)
         {
             bool isSuccess = false;
             try
