@@ -110,7 +110,7 @@ namespace quameVik.CoreFoundation
         }
 
         /// <summary>
-        /// The EnableMonitorRun job: watches the service every interval seconds until the process is
+        /// What EnableMonitorRun runs: watches the service every interval seconds until the process is
         /// ended.
         /// </summary>
         public static void RunMonitor(string name, string path, int interval)
