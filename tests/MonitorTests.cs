@@ -158,8 +158,9 @@ namespace quameVik.Tests
 
         public void Dispose()
         {
+            // A service that is stopping still writes to its log: wait for it to end before its folder goes.
             foreach (var pid in Directory.GetFiles(_state, "*.pid"))
-                Process.Start("kill", File.ReadAllText(pid).Trim()).WaitForExit();
+                Stop(Path.GetFileNameWithoutExtension(pid).Replace('_', ' '));
             _data.Dispose();
         }
     }
